@@ -434,8 +434,8 @@ namespace ZendeRa.RelayServer
             }
             finally
             {
-                HostConnection _;
-                _hosts.TryRemove(hostId, out _);
+                // Удаляем только своё соединение: при повторной регистрации там уже новое.
+                _hosts.TryRemove(new System.Collections.Generic.KeyValuePair<string, HostConnection>(hostId, hostConn));
                 _keyStore.HostDisconnected(accessKey, hostId);
                 Console.WriteLine("[Relay] Host disconnected: " + hostId);
                 hostConn.Close();
