@@ -411,6 +411,7 @@ public partial class MainWindow : Window
         {
             _clipTimer?.Stop();
             _clipTimer = null;
+            _session = null; // иначе клавиши уходят в закрытую сессию, а не в поля панели подключения
             _audioPlayer?.Dispose();
             _audioPlayer = null;
             ConnInfo.Text = "Соединение разорвано";

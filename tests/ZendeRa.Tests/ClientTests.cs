@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Media.Imaging;
 using Avalonia.Threading;
@@ -32,7 +34,7 @@ public class ClientTests
 
     private static void Type(Window window, string box, string text) => window.FindControl<TextBox>(box)!.Text = text;
 
-    /// <summary>Plays the host's side of each accepted connection: checks the password, then sends a 2×1 frame.</summary>
+    /// <summary>Plays the host's side of each accepted connection: checks the password, sends a 2×1 frame, ends on a key.</summary>
     private static async Task ServeHostAsync(TcpListener listener, string password)
     {
         while (true)
@@ -49,15 +51,16 @@ public class ClientTests
                 writer.Write(P.Chunk); writer.Write(0); writer.Write(0); writer.Write(2); writer.Write(1);
                 writer.Write(8); writer.Write(new byte[] { 1, 2, 3, 255, 10, 20, 30, 255 });
                 writer.Flush();
-                Assert.Equal(P.AudioSettings, reader.ReadByte()); // the viewer asks for sound, then we wait for it to leave
-                while (client.GetStream().Read(new byte[256]) > 0) { }
+                Assert.Equal(P.AudioSettings, reader.ReadByte()); // the viewer asks for sound,
+                reader.ReadBytes(8);
+                Assert.Equal((P.Key, (byte)0x41, true), (reader.ReadByte(), reader.ReadByte(), reader.ReadBoolean()));
             }
-            writer.Flush();
+            writer.Flush(); // then, on the key, the host ends the connection
         }
     }
 
     [AvaloniaFact]
-    public void ConnectsDirectlyShowsTheScreenAndDisconnects()
+    public void ConnectsDirectlyShowsTheScreenAndReturnsWhenTheHostEnds()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -79,9 +82,16 @@ public class ClientTests
         Assert.Equal(unchecked((int)0xFF030201), Pixel(image, 0));
         Assert.Equal(unchecked((int)0xFF1E140A), Pixel(image, 1));
 
-        Click(window, "DisconnectBtn");
+        window.KeyPressQwerty(PhysicalKey.A, RawInputModifiers.None);
         WaitUntil(() => window.FindControl<Border>("ConnectPanel")!.IsVisible);
         Assert.Equal("Отключено", status.Text);
+
+        // Keys reach the connect panel's fields again.
+        var hostBox = window.FindControl<TextBox>("HostBox")!;
+        hostBox.Focus();
+        hostBox.CaretIndex = hostBox.Text!.Length;
+        window.KeyPressQwerty(PhysicalKey.Backspace, RawInputModifiers.None);
+        Assert.Equal("127.0.0.", hostBox.Text);
         listener.Stop();
     }
 
