@@ -1,5 +1,6 @@
 using System.Text;
 using Xunit;
+using ZendeRa.Core;
 
 namespace ZendeRa.Tests;
 
@@ -10,7 +11,7 @@ public class RelayTests
     private static Peer AcceptSession(RelayProcess relay, Peer host)
     {
         Assert.Equal(0x30, host.Reader.ReadByte());
-        var sessionId = host.ReadString();
+        var sessionId = RemoteDesktopProtocol.ReadString(host.Reader);
         return relay.Connect(0x11, sessionId);
     }
 
