@@ -66,6 +66,7 @@ public sealed class LinuxAudioPlayer : IDisposable
     {
         try { _player?.Close(); } catch { }
         try { _proc?.Kill(true); } catch { }
+        try { _proc?.Dispose(); } catch { }
         _player = null;
         _proc = null;
     }

@@ -144,9 +144,10 @@ public partial class MainWindow : Window
         ConnectBtn.IsEnabled = false;
         StatusLabel.Text = "Подключение...";
 
+        TcpClient? client = null;
         try
         {
-            var client = new TcpClient { NoDelay = true };
+            client = new TcpClient { NoDelay = true };
             if (useRelay)
             {
                 var relayServer = RelayServerBox.Text?.Trim() ?? "";
@@ -193,6 +194,10 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             Fail("Ошибка подключения: " + ex.Message);
+        }
+        finally
+        {
+            if (_session == null) client?.Dispose(); // не подключились — сокет больше не нужен
         }
     }
 
@@ -339,6 +344,7 @@ public partial class MainWindow : Window
             if (_bitmap == null || _screenW != w || _screenH != h)
             {
                 _screenW = w; _screenH = h;
+                _bitmap?.Dispose();
                 _bitmap = new WriteableBitmap(new Avalonia.PixelSize(w, h), new Avalonia.Vector(96, 96),
                     Avalonia.Platform.PixelFormat.Bgra8888, Avalonia.Platform.AlphaFormat.Opaque);
                 ScreenImage.Source = _bitmap;

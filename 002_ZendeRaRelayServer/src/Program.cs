@@ -308,8 +308,8 @@ namespace ZendeRa.RelayServer
 
             byte cmd = cmdBuffer[0];
 
-            // Убираем таймаут после начального handshake
-            client.ReceiveTimeout = 0;
+            // Убираем таймаут отправки после первого байта. Таймаут чтения остаётся: ключ и ID дальше
+            // читаются синхронно, а асинхронное чтение после handshake он не затрагивает.
             client.SendTimeout = 0;
 
             var reader = new BinaryReader(stream);
@@ -598,8 +598,8 @@ namespace ZendeRa.RelayServer
             }
 
             // Таймаут
+            if (!_waitingClients.TryRemove(sessionId, out _)) return; // хост успел в последний момент — мост уже запущен
             Console.WriteLine("[Relay] Timeout waiting for host session " + sessionId);
-            _waitingClients.TryRemove(sessionId, out _);
             try { writer.Write(false); } catch { }
             SafeClose(client);
         }
@@ -760,11 +760,12 @@ namespace ZendeRa.RelayServer
             {
                 lock (WriteLock)
                 {
+                    // Флаг ставим до отправки: быстрый pong может прийти раньше, чем закончится Flush.
+                    LastPingSent = DateTime.UtcNow;
+                    WaitingForPong = true;
                     Writer.Write((byte)0x40);
                     Writer.Flush();
                 }
-                LastPingSent = DateTime.UtcNow;
-                WaitingForPong = true;
                 return true;
             }
             catch

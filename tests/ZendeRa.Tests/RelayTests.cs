@@ -43,6 +43,8 @@ public class RelayTests
         using (var noKey = relay.Connect(0x10, "HOST-1")) Assert.True(noKey.IsClosed());
         using (var unknownHost = relay.Connect(0x22, "SECRET", "NOBODY")) Assert.False(unknownHost.Reader.ReadBoolean());
         using (var junk = relay.Connect(0x99)) Assert.True(junk.IsClosed());
+        // Only the command byte, then silence: the relay gives up after its handshake timeout.
+        using (var silent = relay.Connect(0x22)) Assert.True(silent.IsClosed());
     }
 
     [Fact]
@@ -71,13 +73,18 @@ public class RelayTests
     public void HostRegisteringTwiceStaysReachable()
     {
         using var relay = new RelayProcess();
-        using var oldHost = relay.Connect(0x10, "HOST-1");
-        relay.WaitForLog("Host registered: HOST-1");
-        using var newHost = relay.Connect(0x10, "HOST-1");
-        relay.WaitForLog("Host disconnected: HOST-1");
-        using var viewer = relay.Connect(0x20, "HOST-1");
-        using var session = AcceptSession(relay, newHost);
-        AssertBridged(viewer, session);
+        // The old connection's end races with the new registration, so several hosts take their turn.
+        for (int i = 0; i < 10; i++)
+        {
+            var id = "HOST-" + i;
+            using var oldHost = relay.Connect(0x10, id);
+            relay.WaitForLog("Host registered: " + id);
+            using var newHost = relay.Connect(0x10, id);
+            relay.WaitForLog("Host disconnected: " + id);
+            using var viewer = relay.Connect(0x20, id);
+            using var session = AcceptSession(relay, newHost);
+            AssertBridged(viewer, session);
+        }
     }
 
     [Fact]
