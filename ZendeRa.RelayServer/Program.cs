@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -70,14 +71,14 @@ namespace ZendeRa.RelayServer
             }
 
             // Обычный консольный запуск
-            await RunRelayAsync(System.Threading.CancellationToken.None);
+            await RunRelayAsync(CancellationToken.None);
             return 0;
         }
 
         /// <summary>
         /// Основной цикл relay-сервера. Останавливается по <paramref name="token"/> (корректная остановка службы).
         /// </summary>
-        internal static async Task RunRelayAsync(System.Threading.CancellationToken token)
+        internal static async Task RunRelayAsync(CancellationToken token)
         {
             TcpListener listener = new TcpListener(IPAddress.Any, PORT);
             listener.Start();
@@ -292,7 +293,7 @@ namespace ZendeRa.RelayServer
             var stream = client.GetStream();
 
             // Читаем первый байт с таймаутом.
-            using var cts = new System.Threading.CancellationTokenSource(HANDSHAKE_TIMEOUT_MS);
+            using var cts = new CancellationTokenSource(HANDSHAKE_TIMEOUT_MS);
             byte[] cmdBuffer = new byte[1];
             try
             {
@@ -435,7 +436,7 @@ namespace ZendeRa.RelayServer
             finally
             {
                 // Удаляем только своё соединение: при повторной регистрации там уже новое.
-                _hosts.TryRemove(new System.Collections.Generic.KeyValuePair<string, HostConnection>(hostId, hostConn));
+                _hosts.TryRemove(new KeyValuePair<string, HostConnection>(hostId, hostConn));
                 _keyStore.HostDisconnected(accessKey, hostId);
                 Console.WriteLine("[Relay] Host disconnected: " + hostId);
                 hostConn.Close();
