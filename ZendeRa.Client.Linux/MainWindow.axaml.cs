@@ -58,7 +58,7 @@ public partial class MainWindow : Window
         catch { }
     }
 
-    private void UpdateBtn_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void UpdateBtn_Click(object? sender, RoutedEventArgs e)
     {
         if (string.IsNullOrEmpty(_updateDeb)) return;
         if (UpdateService.ApplyDebUpdate(_updateDeb))
@@ -81,7 +81,7 @@ public partial class MainWindow : Window
         if (cfg.DirectPort > 0) PortBox.Text = cfg.DirectPort.ToString();
     }
 
-    private void SaveSettingsBtn_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void SaveSettingsBtn_Click(object? sender, RoutedEventArgs e)
     {
         var server = RelayServerBox.Text?.Trim() ?? "";
         if (!int.TryParse(RelayPortBox.Text?.Trim(), out var port) || port <= 0) port = 8080;
@@ -109,10 +109,10 @@ public partial class MainWindow : Window
         PortBox.Text = Environment.GetEnvironmentVariable("KRD_PORT") ?? "5000";
         PasswordBox.Text = Environment.GetEnvironmentVariable("KRD_PWD") ?? "";
         RelayCheck.IsChecked = Environment.GetEnvironmentVariable("KRD_RELAY") == "1";
-        ConnectBtn_Click(this, new Avalonia.Interactivity.RoutedEventArgs());
+        ConnectBtn_Click(this, new RoutedEventArgs());
     }
 
-    private void OnKeyDownTunnel(object? sender, Avalonia.Input.KeyEventArgs e)
+    private void OnKeyDownTunnel(object? sender, KeyEventArgs e)
     {
         if (_session == null) return;
         var vk = KeyMap.ToVk(e.Key);
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnKeyUpTunnel(object? sender, Avalonia.Input.KeyEventArgs e)
+    private void OnKeyUpTunnel(object? sender, KeyEventArgs e)
     {
         if (_session == null) return;
         var vk = KeyMap.ToVk(e.Key);
@@ -134,7 +134,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async void ConnectBtn_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void ConnectBtn_Click(object? sender, RoutedEventArgs e)
     {
         var host = HostBox.Text?.Trim() ?? "";
         if (string.IsNullOrEmpty(host)) { StatusLabel.Text = "Укажите IP/ID"; return; }
@@ -179,17 +179,17 @@ public partial class MainWindow : Window
                 await client.ConnectAsync(host, port);
             }
 
-        var stream = client.GetStream();
-        var writer = new BinaryWriter(stream);
-        var reader = new BinaryReader(stream);
-        writer.Write((byte)1);
-        var pwd = System.Text.Encoding.UTF8.GetBytes(password);
-        writer.Write(pwd.Length); writer.Write(pwd);
-        writer.Flush();
-        reader.ReadByte();
-        if (!reader.ReadBoolean()) { Fail("Доступ отклонён (неверный пароль или отказ пользователя)"); return; }
+            var stream = client.GetStream();
+            var writer = new BinaryWriter(stream);
+            var reader = new BinaryReader(stream);
+            writer.Write(RemoteDesktopProtocol.Auth);
+            var pwd = System.Text.Encoding.UTF8.GetBytes(password);
+            writer.Write(pwd.Length); writer.Write(pwd);
+            writer.Flush();
+            reader.ReadByte();
+            if (!reader.ReadBoolean()) { Fail("Доступ отклонён (неверный пароль или отказ пользователя)"); return; }
 
-        StartSession(client, host);
+            StartSession(client, host);
         }
         catch (Exception ex)
         {
@@ -240,9 +240,9 @@ public partial class MainWindow : Window
         {
             try
             {
-                var downloads = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                var dir = Path.Combine(downloads, "Downloads");
-                try { Directory.CreateDirectory(dir); } catch { dir = downloads; }
+                var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                var dir = Path.Combine(home, "Downloads");
+                try { Directory.CreateDirectory(dir); } catch { dir = home; }
                 int n = 0;
                 foreach (var (name, data) in files)
                 {
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
         return path;
     }
 
-    private async void SendFileBtn_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private async void SendFileBtn_Click(object? sender, RoutedEventArgs e)
     {
         if (_session == null) return;
         try
@@ -428,7 +428,7 @@ public partial class MainWindow : Window
         });
     }
 
-    private void DisconnectBtn_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
+    private void DisconnectBtn_Click(object? sender, RoutedEventArgs e)
     {
         _session?.Dispose();
         _session = null;
@@ -450,7 +450,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Geometry of the image (Stretch=Uniform) inside the Image control on screen.</summary>
-    private (double Scale, double Offset, double OffsetY) LetterBox()
+    private (double Scale, double OffsetX, double OffsetY) LetterBox()
     {
         double cw = ScreenImage.Bounds.Width, ch = ScreenImage.Bounds.Height;
         double scale = Math.Min(cw / _screenW, ch / _screenH);
@@ -474,14 +474,14 @@ public partial class MainWindow : Window
 
     // ---- mouse handling ----
 
-    private void Screen_PointerMoved(object? sender, Avalonia.Input.PointerEventArgs e)
+    private void Screen_PointerMoved(object? sender, PointerEventArgs e)
     {
         if (_session == null) return;
         if (TryMapToRemote(e.GetPosition(ScreenImage), out int rx, out int ry))
             _session.SendMouseMove(rx, ry);
     }
 
-    private void Screen_PointerPressed(object? sender, Avalonia.Input.PointerPressedEventArgs e)
+    private void Screen_PointerPressed(object? sender, PointerPressedEventArgs e)
     {
         if (_session == null) return;
         if (!TryMapToRemote(e.GetPosition(ScreenImage), out int rx, out int ry)) return;
@@ -491,14 +491,14 @@ public partial class MainWindow : Window
         _session.SendMouseButton(button, true);
     }
 
-    private void Screen_PointerReleased(object? sender, Avalonia.Input.PointerReleasedEventArgs e)
+    private void Screen_PointerReleased(object? sender, PointerReleasedEventArgs e)
     {
         if (_session == null) return;
-        int button = e.InitialPressMouseButton == Avalonia.Input.MouseButton.Right ? 1 : 0;
+        int button = e.InitialPressMouseButton == MouseButton.Right ? 1 : 0;
         _session.SendMouseButton(button, false);
     }
 
-    private void Screen_PointerWheel(object? sender, Avalonia.Input.PointerWheelEventArgs e)
+    private void Screen_PointerWheel(object? sender, PointerWheelEventArgs e)
     {
         if (_session == null) return;
         _session.SendMouseWheel((int)(e.Delta.Y * 120));
